@@ -77,7 +77,7 @@ namespace System.Windows.Messaging
 
         public void Listen()
         {
-            var listener = new TcpListener(IPAddress.Loopback, LocalPort.Of(name)) { ExclusiveAddressUse = true };
+            var listener = new TcpListener(IPAddress.Loopback, LocalPort.Of(name));
             try { listener.Start(); }
             catch (SocketException) { throw new ListenFailedException(); }
             var dispatcher = Deployment.Current.Dispatcher;
@@ -85,20 +85,26 @@ namespace System.Windows.Messaging
             {
                 for (;;)
                 {
-                    TcpClient client = listener.AcceptTcpClient();
-                    var stream = client.GetStream();
-                    var e = new MessageReceivedEventArgs { Message = new StreamReader(stream).ReadLine() };
-                    dispatcher.BeginInvoke(() =>
+                    using (TcpClient client = listener.AcceptTcpClient())
                     {
-                        MessageReceived?.Invoke(this, e);
+                        var stream = client.GetStream();
+                        var e = new MessageReceivedEventArgs { Message = new StreamReader(stream).ReadLine() };
+                        var handled = new ManualResetEvent(false);
+                        dispatcher.BeginInvoke(() =>
+                        {
+                            try { MessageReceived?.Invoke(this, e); }
+                            finally { handled.Set(); }
+                        });
+                        handled.WaitOne();
                         try
                         {
                             byte[] b = Encoding.UTF8.GetBytes((e.Response ?? "") + "\n");
                             stream.Write(b, 0, b.Length);
+                            // The sender closes first, so this port is not held after the listener ends.
+                            stream.ReadByte();
                         }
                         catch (IOException) { }
-                        client.Close();
-                    });
+                    }
                 }
             }) { IsBackground = true }.Start();
         }
