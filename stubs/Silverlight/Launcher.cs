@@ -69,16 +69,17 @@ namespace System.Windows
             var app = (Application)Activator.CreateInstance(type);
             dispatcher.BeginInvoke(() => app.RaiseStartup(init_params));
             var my_lines = lines;
+            var my_dispatcher = dispatcher;
             new Thread(() =>
             {
                 string line;
                 while ((line = input.ReadLine()) != null)
                 {
                     my_lines.Add(line);
-                    dispatcher.BeginInvoke(ProcessLine);
+                    my_dispatcher.BeginInvoke(ProcessLine);
                 }
                 my_lines.CompleteAdding();
-                dispatcher.BeginInvoke(() => Command("close"));
+                my_dispatcher.BeginInvoke(() => Command("close"));
             }) { IsBackground = true }.Start();
 
             while (!ended)

@@ -46,9 +46,14 @@ namespace DLPlayer.Tests
         public static Session StartHere(params string[] args)
         {
             var s = new Session();
-            s.thread = new Thread(() => Launcher.Run(args.Concat(new[] { AppPath }).ToArray(), new LineReader(s.input), s.output));
+            s.thread = new Thread(() =>
+            {
+                try { Launcher.Run(args.Concat(new[] { AppPath }).ToArray(), new LineReader(s.input), s.output); }
+                catch (Exception e) { lock (s.output) s.output.WriteLine(e); }
+            });
             s.thread.Start();
             s.WaitFor("--- screen");
+            s.mark = 0;
             return s;
         }
 
