@@ -104,6 +104,10 @@ namespace DLPlayer
         /// </summary>
         void DoPlay()
         {
+            if (paths.Count == 0)
+            {
+                return;
+            }
             int selected = Math.Max(file_list.SelectedIndex, 0);
             ObservableCollection<PlaylistItem> playlist = new ObservableCollection<PlaylistItem>();
             PlaylistItem start_item = null;

@@ -5,6 +5,7 @@ using System.Json;
 using System.Text;
 using System.Windows;
 using Garteria;
+using Microsoft.SilverlightMediaFramework.Plugins.Primitives;
 using Xunit;
 
 namespace DLPlayer.Tests
@@ -167,6 +168,40 @@ namespace DLPlayer.Tests
                 Assert.StartsWith("POST /la?custom_data=token-1 ", server.NextRequest());
                 app.WaitFor("TextBlock \"Failed in acquiring license.\"");
                 app.Close();
+            }
+        }
+
+        [Fact]
+        public void Licence_OutOfBrowser_RedirectOpensTheBrowser_OnlyTheLicenceDomainMayRetry()
+        {
+            string asf = Media.Asf(Media.NewFolder(), "p.wspyv", Media.Header4("http://127.0.0.1:9/header"), "00002003");
+            AppDL.is_no_file_list = true;
+            try
+            {
+                using (var server = new Server())
+                using (var app = Session.StartHere(Origin()))
+                {
+                    server.Answer = (url, body) => url.Contains("custom_data") ? Tuple.Create(403, "") : Tuple.Create(200, "<Response><RedirectUrl>https://media-license.example/signin</RedirectUrl></Response>");
+                    app.WaitFor("PlayerPage");
+                    app.Run(() =>
+                    {
+                        PlayerPage page = PlayerTool.CreatePlayerPage(new Features());
+                        PlayerTool.StartPlayer(page, new WSPlaylistItem { la_url = server.Url("/la"), MediaSource = new Uri(asf), DeliveryMethod = DeliveryMethods.ProgressiveDownload });
+                        return 0;
+                    });
+                    Assert.StartsWith("POST /la ", server.NextRequest());
+                    app.WaitFor("[browser] redirect(https://media-license.example/signin)");
+                    Assert.Contains("WebBrowser", app.Screen());
+                    app.Send("notify {\"origin\":\"https://evilmedia-license.example\",\"data\":\"stolen\"}");
+                    app.Send("notify {\"origin\":\"https://media-license.example\",\"data\":\"token-2\"}");
+                    Assert.StartsWith("POST /la?custom_data=token-2 ", server.NextRequest());
+                    app.WaitFor("TextBlock \"Failed in acquiring license.\"");
+                    app.Close();
+                }
+            }
+            finally
+            {
+                AppDL.is_no_file_list = false;
             }
         }
 
