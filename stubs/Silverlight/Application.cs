@@ -46,14 +46,15 @@ namespace System.Windows
         }
     }
 
+    /// <summary>Title and size come from the application's out-of-browser window settings.</summary>
     public class Window
     {
         public double Top { get; set; } = 400;
         public double Left { get; set; } = 500;
-        public double Width { get; set; } = 800;
-        public double Height { get; set; } = 600;
+        public double Width { get; set; } = (double?)Launcher.WindowSettings?.Attribute("Width") ?? 800;
+        public double Height { get; set; } = (double?)Launcher.WindowSettings?.Attribute("Height") ?? 600;
         public WindowState WindowState { get; set; }
-        public string Title { get; set; } = "DLPlayer";
+        public string Title { get; set; } = (string)Launcher.WindowSettings?.Attribute("Title") ?? "";
         public Visibility Visibility { get; set; }
         public void Show() { Visibility = Visibility.Visible; }
         public void Hide() { Visibility = Visibility.Collapsed; }

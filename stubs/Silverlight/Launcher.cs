@@ -13,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
+using System.Xml.Linq;
 
 [assembly: InternalsVisibleTo("SMF")]
 
@@ -22,6 +23,7 @@ namespace System.Windows
     {
         internal static Uri Origin;
         internal static bool InBrowser;
+        internal static XElement WindowSettings;
         static TextWriter output = Console.Out;
         static BlockingCollection<string> lines;
         static Dispatcher dispatcher;
@@ -65,7 +67,12 @@ namespace System.Windows
             dispatcher = new Dispatcher();
             Deployment.Current = new Deployment { Dispatcher = dispatcher };
 
-            Type type = Assembly.LoadFrom(app_path).GetTypes().First(t => typeof(Application).IsAssignableFrom(t));
+            Assembly assembly = Assembly.LoadFrom(app_path);
+            using (Stream settings = assembly.GetManifestResourceStream("OutOfBrowserSettings.xml"))
+            {
+                WindowSettings = settings == null ? null : XElement.Load(settings).Descendants().FirstOrDefault(e => e.Name.LocalName == "WindowSettings");
+            }
+            Type type = assembly.GetTypes().First(t => typeof(Application).IsAssignableFrom(t));
             var app = (Application)Activator.CreateInstance(type);
             dispatcher.BeginInvoke(() => app.RaiseStartup(init_params));
             var my_lines = lines;
