@@ -62,6 +62,11 @@ namespace System.Windows.Media
             });
         }
     }
+}
+
+namespace System.Windows.Controls
+{
+    using System.Windows.Media;
 
     /// <summary>
     /// Opens local files only. MP4: size from the first video track, duration from mvhd, and a
