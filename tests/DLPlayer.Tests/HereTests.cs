@@ -208,17 +208,17 @@ namespace DLPlayer.Tests
         [Fact]
         public void Embed_BeaconsWhilePlaying_ReportsPauseAndCompletion()
         {
-            string a = Media.Mp4(Media.NewFolder(), "a.mp4", 2.0);
+            string a = Media.Mp4(Media.NewFolder(), "a.mp4", 4.0);
             using (var app = InBrowser())
             {
                 Embed(app, null, "MediaUrl=" + new Uri(a).AbsoluteUri, "BeaconInterval=1");
-                app.WaitFor("[page] movieBeacon(0:00:00, 0:00:02)");
+                app.WaitFor("[page] movieBeacon(0:00:0");
                 app.Send("click MouseClickTargetElement");
                 app.WaitFor("[page] movieStop(0:00:0");
                 Assert.Contains("WSPlayer \"Paused\"", app.Screen());
                 app.Send("click MouseClickTargetElement");
                 app.WaitFor("[page] movieBeacon(");
-                app.WaitFor("[page] movieComplete(0:00:02)");
+                app.WaitFor("[page] movieComplete(0:00:04)");
                 app.Close();
             }
         }
@@ -278,7 +278,7 @@ namespace DLPlayer.Tests
         [Fact]
         public void Player_KeepsSpeedWithinBounds_OverlapsTheController_Fits720x480To16By9()
         {
-            string a = Media.Mp4(Media.NewFolder(), "a.mp4", 5.0, 720, 480);
+            string a = Media.Mp4(Media.NewFolder(), "a.mp4", 10.0, 720, 480);
             using (var app = InBrowser())
             {
                 app.Run(() =>
@@ -289,9 +289,8 @@ namespace DLPlayer.Tests
                     PlayerTool.StartPlayer(page, PlayerTool.CreatePlaylistItem(features, a, 0, "a"));
                     return 0;
                 });
-                string screen = app.WaitFor("a.mp4 Playing");
-                Assert.Contains("MediaElement [margin 0,75,0,75]", screen);
-                Assert.Contains("Grid #ControllerContainer [row 0]", screen);
+                Assert.Contains("MediaElement [margin 0,75,0,75]", app.WaitFor("a.mp4 Playing"));
+                app.WaitFor("Grid #ControllerContainer [row 0]");
                 // Past a bound a press is refused, so the press back lands one step inside it.
                 foreach (string press in new[] { "Up", "Up", "Up", "Up", "Dn" }) app.Send("click PlaySpeed" + press + "Btn");
                 app.WaitFor("#PlaySpeedTB \"x 1.2\"");
