@@ -404,6 +404,19 @@ namespace DLPlayer
 
         private void DoOpenFile()
         {
+            FileInfo file = ChooseFile();
+            if (file != null)
+            {
+                StartPlayer(file.FullName);
+            }
+        }
+
+        /// <summary>
+        /// Asks for one movie file; null when the dialog is cancelled. The file list asks through
+        /// it too.
+        /// </summary>
+        internal static FileInfo ChooseFile()
+        {
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.Filter = ui_culture_is_ja ? "DRM動画ファイル (*.wspyv), WMVファイル (*.wmv)|*.wspyv;*.wmv|すべてのファイル (*.*)|*.*" : "DRM Movie Files (*.wspyv), WMV Files (*.wmv)|*.wspyv;*.wmv|All Files (*.*)|*.*";
             ofd.FilterIndex = 1;
@@ -411,9 +424,9 @@ namespace DLPlayer
             bool? ret1 = ofd.ShowDialog();
             if (ret1 == true)
             {
-                var ret2 = ofd.File;
-                StartPlayer(ret2.FullName);
+                return ofd.File;
             }
+            return null;
         }
 
         private void DoSettings()

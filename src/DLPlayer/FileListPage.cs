@@ -75,13 +75,10 @@ namespace DLPlayer
 
         void DoOpenFile()
         {
-            OpenFileDialog ofd = new OpenFileDialog();
-            ofd.Filter = AppDL.ui_culture_is_ja ? "DRM動画ファイル (*.wspyv), WMVファイル (*.wmv)|*.wspyv;*.wmv|すべてのファイル (*.*)|*.*" : "DRM Movie Files (*.wspyv), WMV Files (*.wmv)|*.wspyv;*.wmv|All Files (*.*)|*.*";
-            ofd.FilterIndex = 1;
-            ofd.Multiselect = false;
-            if (ofd.ShowDialog() == true)
+            FileInfo file = AppDL.ChooseFile();
+            if (file != null)
             {
-                AddFile(ofd.File.FullName);
+                AddFile(file.FullName);
             }
         }
 
