@@ -146,6 +146,9 @@ namespace System.Windows
             return new[] { e }.Concat(e.VisualChildren.ToList().SelectMany(Visible));
         }
 
+        /// <summary>The visible elements, the topmost root (a shown ChildWindow, an open Popup) first.</summary>
+        static IEnumerable<UIElement> TopmostVisible() { return Roots().Reverse().SelectMany(Visible); }
+
         static IEnumerable<UIElement> All(UIElement e) { return new[] { e }.Concat(e.VisualChildren.ToList().SelectMany(All)); }
 
         /// <summary>Applies templates not yet applied and sets the actual sizes of the visible tree.</summary>
@@ -212,7 +215,7 @@ namespace System.Windows
 
         static UIElement Find(string what)
         {
-            return Roots().Reverse().SelectMany(Visible).FirstOrDefault(e => (e as FrameworkElement)?.Name == what || e.ScreenText == what);
+            return TopmostVisible().FirstOrDefault(e => (e as FrameworkElement)?.Name == what || e.ScreenText == what);
         }
 
         static void Command(string line)
@@ -230,7 +233,7 @@ namespace System.Windows
                     else Print("[launcher] nothing to click: " + arg);
                     break;
                 case "select":
-                    ListBox list = Roots().Reverse().SelectMany(Visible).OfType<ListBox>().FirstOrDefault(l => l.Items.Any(i => Text(i) == arg));
+                    ListBox list = TopmostVisible().OfType<ListBox>().FirstOrDefault(l => l.Items.Any(i => Text(i) == arg));
                     if (list == null)
                     {
                         Print("[launcher] no list item: " + arg);
@@ -241,7 +244,7 @@ namespace System.Windows
                     (item as UIElement)?.CommandClick();
                     break;
                 case "check":
-                    Roots().Reverse().SelectMany(Visible).OfType<CheckBox>().FirstOrDefault(c => (string)c.Content == arg)?.CommandClick();
+                    TopmostVisible().OfType<CheckBox>().FirstOrDefault(c => (string)c.Content == arg)?.CommandClick();
                     break;
                 case "drop":
                     UIElement drop = Visible(app.RootVisual).LastOrDefault(e => e.AllowDrop);
