@@ -162,6 +162,8 @@ namespace DLPlayer.Tests
                 Embed(app, null, "MediaUrl=" + new Uri(asf).AbsoluteUri, "LAUrl=" + server.Url("/la"));
                 Assert.StartsWith("POST /la ", server.NextRequest());
                 app.WaitFor("[page] iframe.src = https://media-license.example/signin");
+                // Laid out, the iframe stands over the player, at its size.
+                app.WaitFor("[page] iframe.style.left = 0px\n[page] iframe.style.top = 0px\n[page] iframe.style.width = 800px\n[page] iframe.style.height = 600px");
                 app.Send("message https://evilmedia-license.example stolen");
                 app.Send("message notanorigin stolen");
                 app.Send("message https://id.media-license.example token-1");
