@@ -162,6 +162,7 @@ namespace Garteria
 
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
+                    response.Close();
                     CancelAcquireLicense();
                     return;
                 }
@@ -169,6 +170,7 @@ namespace Garteria
                 Stream respStream = response.GetResponseStream();
                 var reader = new StreamReader(respStream);
                 string respStr = reader.ReadToEnd();
+                reader.Close();
 
                 OnAquireResponse(this, new OnAcquireResponseEventArgs{ responseStr = respStr });
             }

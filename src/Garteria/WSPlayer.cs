@@ -142,8 +142,11 @@ namespace Garteria
 <head>
     <title></title>
     <script type=""text/javascript"">
+    function json_escape(s) {
+        return String(s).replace(/\\/g, '\\\\').replace(/""/g, '\\""');
+    }
     function message_handler(event) {
-        var json_str = '{""origin"":""' + event.origin + '"",""data"":""' + event.data + '""}';
+        var json_str = '{""origin"":""' + json_escape(event.origin) + '"",""data"":""' + json_escape(event.data) + '""}';
         window.external.notify(json_str);
     }
     var attached = false;
@@ -533,8 +536,11 @@ namespace Garteria
             }
             catch { }
 
-            this.tbInfo.Text = raw_err_code != null ? "Error: " + ((int)raw_err_code).ToString() : "Error";
-            this.tbInfo.Visibility = Visibility.Visible;
+            if (this.UIEnabled)
+            {
+                this.tbInfo.Text = raw_err_code != null ? "Error: " + ((int)raw_err_code).ToString() : "Error";
+                this.tbInfo.Visibility = Visibility.Visible;
+            }
 
             if (!Application.Current.IsRunningOutOfBrowser)
             {
@@ -924,15 +930,17 @@ namespace Garteria
         }
 
         /// <summary>
-        /// This returns null when the current item is not a WSPlaylistItem or has no LAUrl, and the
-        /// acquirer then uses its default server.
+        /// This returns null when the current item is not a WSPlaylistItem or has no LAUrl that is an
+        /// absolute URI (an empty or relative one included), and the acquirer then uses its default
+        /// server.
         /// </summary>
         private Uri GetCurrentPlayItemLicenseServerUri()
         {
             WSPlaylistItem item = CurrentPlaylistItem as WSPlaylistItem;
-            if (item != null && item.la_url != null)
+            Uri la_url;
+            if (item != null && Uri.TryCreate(item.la_url, UriKind.Absolute, out la_url))
             {
-                return new Uri(item.la_url);
+                return la_url;
             }
             return null;
         }
@@ -1107,7 +1115,7 @@ namespace Garteria
         /// </summary>
         private void StopFullscreenForAcquireUI(bool IsChanged)
         {
-            if (!Application.Current.IsRunningOutOfBrowser && Application.Current.Host.Content.IsFullScreen && this.wsHtmlHost.HostVisible)
+            if (!Application.Current.IsRunningOutOfBrowser && Application.Current.Host.Content.IsFullScreen && this.wsHtmlHost != null && this.wsHtmlHost.HostVisible)
             {
                 if (IsChanged)
                 {
@@ -1148,9 +1156,9 @@ namespace Garteria
         {
             try
             {
-                // The embedded page builds this JSON by joining event.origin and event.data into a
-                // string by hand, so data containing a quote or backslash yields JSON that fails
-                // to parse. The catch below then drops the message.
+                // The embedded page builds this JSON by hand from event.origin and event.data,
+                // escaping quotes and backslashes. A message that still fails to parse is dropped
+                // by the catch below.
                 string json = e.Value;
                 JsonObject json_obj = JsonValue.Parse(json) as JsonObject;
                 string data = (string)(json_obj["data"]);

@@ -273,6 +273,18 @@ namespace DLPlayer.Tests
                 string screen = app.Screen();
                 Assert.Contains("TextBlock \"Error\"", screen);
                 Assert.DoesNotContain("PlaySpeedControlContainer", screen);
+                // A player given only its template, no message line or sign-in host, takes a
+                // full-screen change and still reports its failure to the page.
+                WSPlayer bare = app.Run(() =>
+                {
+                    var player = new WSPlayer { Template = PlayerTool.CreatePlayerPage(new Features()).Player.Template };
+                    UserControlContainer.SwitchControl(player);
+                    return player;
+                });
+                app.Send("fullscreen");
+                app.WaitFor("--- screen (full screen)");
+                app.Run(() => { bare.LoadInitParams(new Dictionary<string, string> { { "MediaUrl", new Uri(Path.Combine(dir, "missing.mp4")).AbsoluteUri } }); return 0; });
+                Assert.DoesNotContain("Unhandled Error", app.WaitFor("[page] onMediaFailed(4001"));
                 app.Close();
             }
         }
