@@ -234,10 +234,11 @@ namespace DLPlayer
 
         void tmr_Tick(object sender, EventArgs e)
         {
+            // Only the first tick acts, because the timer stops itself here, whether the
+            // response has come or not.
+            ((DispatcherTimer)sender).Stop();
             if (!_stopTimer)
             {
-                tmr.Stop();
-                // Only the first tick acts, because the timer stops itself here.
                 conn.Abort();
             }
         }
@@ -258,6 +259,7 @@ namespace DLPlayer
                     string str = streamRead.ReadLine();
                     parse_line(str);
                 }
+                streamRead.Close();
                 // The minimum is tested first, so an application below both versions reports
                 // UpdateNeeded rather than UpdateExists.
                 if (ver_application != null && ver_minimum != null && ver_application < ver_minimum)
