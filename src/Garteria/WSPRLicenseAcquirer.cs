@@ -204,34 +204,34 @@ namespace Garteria
         /// </summary>
         public static string GetChallengeCustomData(string init_custom_data)
         {
-            Dictionary<string, JsonValue> json1 = new Dictionary<string, JsonValue>();
+            Dictionary<string, JsonValue> client_info_values = new Dictionary<string, JsonValue>();
             {
-                json1.Add("os_version", Environment.OSVersion.ToString());
-                json1.Add("silverlight_version", Environment.Version.ToString());
+                client_info_values.Add("os_version", Environment.OSVersion.ToString());
+                client_info_values.Add("silverlight_version", Environment.Version.ToString());
                 var asm = System.Reflection.Assembly.GetExecutingAssembly();
                 object[] attrs = asm.GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false);
                 // xap_version is added only if the assembly declares a file version attribute.
                 if (attrs != null && attrs.Length > 0)
                 {
                     AssemblyFileVersionAttribute afva = attrs[0] as AssemblyFileVersionAttribute;
-                    json1.Add("xap_version", afva.Version);
+                    client_info_values.Add("xap_version", afva.Version);
                 }
                 // Browser details exist only in-browser; out of browser they are left out.
                 if (Application.Current.IsRunningOutOfBrowser == false)
                 {
-                    json1.Add("browser_name", HtmlPage.BrowserInformation.Name);
-                    json1.Add("browser_version", HtmlPage.BrowserInformation.BrowserVersion.ToString());
-                    json1.Add("browser_platform", HtmlPage.BrowserInformation.Platform);
+                    client_info_values.Add("browser_name", HtmlPage.BrowserInformation.Name);
+                    client_info_values.Add("browser_version", HtmlPage.BrowserInformation.BrowserVersion.ToString());
+                    client_info_values.Add("browser_platform", HtmlPage.BrowserInformation.Platform);
                 }
             }
-            KeyValuePair<string, JsonValue> client_info = new KeyValuePair<string, JsonValue>("client_info", new JsonObject(json1));
+            KeyValuePair<string, JsonValue> client_info = new KeyValuePair<string, JsonValue>("client_info", new JsonObject(client_info_values));
 
-            JsonObject json2 = new JsonObject(client_info);
+            JsonObject custom_data = new JsonObject(client_info);
             {
                 // Scheme, host, user info and path of the xap, without its query, so launcher
                 // parameters do not leak into the licence request.
                 string xap_path = Application.Current.Host.Source.GetComponents(UriComponents.SchemeAndServer | UriComponents.UserInfo | UriComponents.Path, UriFormat.SafeUnescaped);
-                json2.Add("xap_path", xap_path);
+                custom_data.Add("xap_path", xap_path);
             }
             if (!String.IsNullOrEmpty(init_custom_data))
             {
@@ -239,24 +239,24 @@ namespace Garteria
                 // failure is swallowed and only auth_token is lost.
                 try
                 {
-                    byte[] intbytes = CommonTool.FromBase64UrlString(init_custom_data);
-                    string ss = Encoding.UTF8.GetString(intbytes, 0, intbytes.Length);
-                    JsonObject json3 = JsonValue.Parse(ss) as JsonObject;
+                    byte[] init_bytes = CommonTool.FromBase64UrlString(init_custom_data);
+                    string init_str = Encoding.UTF8.GetString(init_bytes, 0, init_bytes.Length);
+                    JsonObject init_json = JsonValue.Parse(init_str) as JsonObject;
                     string field = "auth_token";
-                    if (json3.ContainsKey(field))
+                    if (init_json.ContainsKey(field))
                     {
-                        json2.Add(field, json3[field]);
+                        custom_data.Add(field, init_json[field]);
                     }
                 }
                 catch
                 {
                 }
             }
-            string s2 = json2.ToString();
-            var s2bytes = System.Text.Encoding.UTF8.GetBytes(s2);
+            string custom_data_str = custom_data.ToString();
+            var custom_data_bytes = System.Text.Encoding.UTF8.GetBytes(custom_data_str);
 
             // Standard base64, unlike the base64url input it reads.
-            return Convert.ToBase64String(s2bytes);
+            return Convert.ToBase64String(custom_data_bytes);
         }
 
         #endregion
