@@ -52,8 +52,7 @@ namespace Garteria
             IsMutedChanged += new EventHandler<CustomEventArgs<bool>>(Player_IsMutedChanged);
             PlaylistChanged += new EventHandler<CustomEventArgs<System.Collections.Generic.IList<PlaylistItem>>>(Player_PlaylistChanged);
             PlaylistReachedEnd += new EventHandler(Player_PlaylistReachedEnd);
-            Content content = Application.Current.Host.Content;
-            content.FullScreenChanged += new EventHandler(HostConent_FullScreenChanged);
+            Application.Current.Host.Content.FullScreenChanged += new EventHandler(HostConent_FullScreenChanged);
             IPlayerHook hook = Application.Current as IPlayerHook;
             if (hook != null)
             {
@@ -548,7 +547,7 @@ namespace Garteria
                 {
                     // The page function onMediaFailed is optional, and any script failure is
                     // swallowed.
-                    HtmlPage.Window.Invoke("onMediaFailed", (int)(raw_err_code ?? 0), e.Value.Message);
+                    HtmlPage.Window.Invoke("onMediaFailed", raw_err_code ?? 0, e.Value.Message);
                 }
                 catch (Exception) { }
                 return;
@@ -966,19 +965,19 @@ namespace Garteria
                                                         string responseVal = e.responseStr;
                                                         // XElement.Parse throws on a body that is not XML,
                                                         // and nothing in this handler catches it.
-                                                        XElement branch = XElement.Parse(responseVal);
-                                                        if (branch != null)
+                                                        XElement root = XElement.Parse(responseVal);
+                                                        if (root != null)
                                                         {
                                                             XNamespace drm = "http://schemas.microsoft.com/DRM/2007/03/protocols";
                                                             // Each foreach returns on its first item, so it
                                                             // works only as an "if any such element exists"
                                                             // test.
-                                                            foreach (var business in branch.Descendants(drm + "Licenses"))
+                                                            foreach (var licenses in root.Descendants(drm + "Licenses"))
                                                             {
                                                                 olicenseAcquirer.SetLicenseString(responseVal);
                                                                 return;
                                                             }
-                                                            foreach (var location in branch.Descendants("RedirectUrl"))
+                                                            foreach (var location in root.Descendants("RedirectUrl"))
                                                             {
                                                                 string url = location.Value;
                                                                 this.UIBrowseUrl(url);
