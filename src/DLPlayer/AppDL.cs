@@ -421,8 +421,7 @@ namespace DLPlayer
             ofd.Filter = ui_culture_is_ja ? "DRM動画ファイル (*.wspyv), WMVファイル (*.wmv)|*.wspyv;*.wmv|すべてのファイル (*.*)|*.*" : "DRM Movie Files (*.wspyv), WMV Files (*.wmv)|*.wspyv;*.wmv|All Files (*.*)|*.*";
             ofd.FilterIndex = 1;
             ofd.Multiselect = false;
-            bool? ret1 = ofd.ShowDialog();
-            if (ret1 == true)
+            if (ofd.ShowDialog() == true)
             {
                 return ofd.File;
             }

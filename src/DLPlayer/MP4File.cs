@@ -19,7 +19,7 @@ namespace DLPlayer
                 // The stream position is restored after the probe, so callers can go on reading
                 // from where they were.
                 long pos = stream.Position;
-                byte[] test_head = { (byte)0, (byte)0, (byte)0, (byte)0, (byte)'f', (byte)'t', (byte)'y', (byte)'p' };
+                byte[] test_head = { 0, 0, 0, 0, (byte)'f', (byte)'t', (byte)'y', (byte)'p' };
                 byte[] head = new byte[8];
                 int size = stream.Read(head, 0, test_head.Length);
                 stream.Seek(pos, SeekOrigin.Begin);
